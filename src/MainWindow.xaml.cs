@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Remoting;
@@ -16,6 +17,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using System.Windows.Threading;
 
 using DORDARIO.DzIMAGE.DzImageViewer.Models;
 
@@ -26,6 +28,76 @@ namespace DORDARIO.DzIMAGE.DzImageViewer
 	/// </summary>
 	public partial class MainWindow
 	{
+		private List<IpcTabInfoClass> ipctabinfolist = new List<IpcTabInfoClass>();
+		private PatientInfoFolderRegistClass _pifrc;
+
+		public MainWindow()
+		{
+			InitializeComponent();
+			Loaded += (s, e) => {
+				RegisterIpc();
+				InitializePatientInfoFolderRegist();
+				OpenTabsByCommandLineArgs(Environment.GetCommandLineArgs(), IpcOpenTabMode.startup);
+			};
+			Closed += (s, e) => DeinitializePatientInfoFolderRegist();
+		}
+
+		#region Data area tabs
+
+		private void ListAreaUser_DoOpenTabProc(VPatientsPictureStatus data, bool select)
+		{
+			OpenDataAreaTab(data.Code, data, select, t => t.PatientId == data.Id);
+		}
+
+		private void ListAreaCarender_DoOpenTabProc(DateTime? date)
+		{
+			var next = date?.AddDays(1);
+			// The null case compares with a literal null, which SQL writes as IS NULL.
+			if (date == null) OpenDataAreaTab("日付なし", null, true, t => null == t.ShootingDate);
+			else OpenDataAreaTab(date.Value.ToString("yyyy/MM/dd"), null, true, t => t.ShootingDate >= date && t.ShootingDate < next);
+		}
+
+		private void OpenDataAreaTab(string header, VPatientsPictureStatus patient, bool select, Expression<Func<PicturesInformation, bool>> filter)
+		{
+			var accessor = new LinqDBAccess();
+			accessor.cbfunc = (ctx => ctx.GetTable<PicturesInformation>().Where(filter).Where(t => !t.DeletFlag).ToList());
+			var content = accessor.DoAccess() as List<PicturesInformation>;
+			NormalizeCameraModelInfo(content);
+
+			var tab = new TabItem() { Header = header, Tag = patient, Content = content };
+			DataAreaTab.Items.Add(tab);
+			if (select) DataAreaTab.SelectedItem = tab;
+		}
+
+		private void CloseAllTabs()
+		{
+			DataAreaTab.Items.Clear();
+		}
+
+		private void DataAreaTab_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			// The template's menu exists only once the selected tab has been laid out.
+			Dispatcher.BeginInvoke(new Action(InitializeExternalServices), DispatcherPriority.Loaded);
+		}
+
+		private void MenuItem_Omnidoc_Click(object sender, RoutedEventArgs e)
+		{
+			var patient = (DataAreaTab.SelectedItem as TabItem)?.Tag as VPatientsPictureStatus;
+			if (patient != null) InvokeOmnidoc(patient.Code);
+		}
+
+		private void MenuItem_PicturePrint_Click(object sender, RoutedEventArgs e)
+		{
+			DoPicturePrint(((List<PicturesInformation>)DataAreaTab.SelectedContent).Select(o => o.Id));
+		}
+
+		private void MenuItem_PatientInfoBulkRegist_Click(object sender, RoutedEventArgs e)
+		{
+			if (sender is PatientInfoFolderRegistConfig config) PatientInfoFolderRegistClass.Regist(config);
+		}
+
+		#endregion
+
 		private void NormalizeCameraModelInfo(IEnumerable<IDataAreaInfoContent> content)
 		{
 			if (content == null) return;
@@ -296,8 +368,8 @@ namespace DORDARIO.DzIMAGE.DzImageViewer
 
 			var list = new List<string>();
 
-			if (!string.IsNullOrEmpty(info.FirstName)) list.Add("patient_birth_name=" + Uri.EscapeDataString(info.FirstName));
-			if (!string.IsNullOrEmpty(info.FamilyName)) list.Add("patient_first_name=" + Uri.EscapeDataString(info.FamilyName));
+			if (!string.IsNullOrEmpty(info.FamilyName)) list.Add("patient_birth_name=" + Uri.EscapeDataString(info.FamilyName));
+			if (!string.IsNullOrEmpty(info.FirstName)) list.Add("patient_first_name=" + Uri.EscapeDataString(info.FirstName));
 
 			if (info.GenderFlag == 0) list.Add("patient_gender=M");
 			if (info.GenderFlag == 1) list.Add("patient_gender=F");
