@@ -269,7 +269,7 @@ namespace DORDARIO.DzIMAGE.DzImageViewer
 						// An empty date opens the calendar tab with no date; a date not in
 						// yyyyMMdd form, such as 2024-01-05, is ignored.
 						if (datestring.Length > 0) {
-							if (DateTime.TryParseExact(datestring, "yyyyMMdd", DateTimeFormatInfo.InvariantInfo, DateTimeStyles.None, out var date0)) ListAreaCarender_DoOpenTabProc(date0);
+							if (DateTime.TryParseExact(datestring, "yyyyMMdd", DateTimeFormatInfo.InvariantInfo, DateTimeStyles.None, out var date)) ListAreaCarender_DoOpenTabProc(date);
 						}
 						else ListAreaCarender_DoOpenTabProc(null);
 
@@ -336,10 +336,10 @@ namespace DORDARIO.DzIMAGE.DzImageViewer
 		private bool NormalizeExternalServiceMenu(MenuItem mi)
 		{
 			var retval = false;
-			var things = ExternalServices.ExternalServicesSettings.EnabledServices;
+			var services = ExternalServices.ExternalServicesSettings.EnabledServices;
 
 			foreach (var o in mi.Items.OfType<MenuItem>()) {
-				if (things.Contains(o.Tag as string)) {
+				if (services.Contains(o.Tag as string)) {
 					o.Visibility = Visibility.Visible;
 					retval = true;
 				}
